@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Data.Odbc;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -45,7 +46,8 @@ namespace Stubs
         private static readonly Regex s_SetIf = new Regex(@"\bset\s+@(\w+)\s*=\s*\((?<scalar>.*?)\)\s*if\s+@\1\s*=\s*(?<n>\d+)\s+begin\b(?<then>.*?)\bend\s+else\s+begin\b(?<else>.*?)\bend\b\s*;?", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex s_Function = new Regex(@"\b(concat|isnull|convert)\s*\(", RegexOptions.IgnoreCase);
         private readonly DbCommand m_Inner;
-        private readonly SqlServerParameters m_Params = new SqlServerParameters();
+        //ODBC's parameter list: in order, and two may have one name
+        private readonly DbParameterCollection m_Params = new OdbcCommand().Parameters;
         private Dictionary<string, object> m_Values;
 
         public SqlServerCommand(DbCommand inner)
@@ -63,7 +65,7 @@ namespace Stubs
         protected override DbParameterCollection DbParameterCollection { get { return m_Params; } }
         public override void Cancel() { m_Inner.Cancel(); }
         public override void Prepare() { }
-        protected override DbParameter CreateDbParameter() { return m_Inner.CreateParameter(); }
+        protected override DbParameter CreateDbParameter() { return new OdbcParameter(); }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
@@ -114,7 +116,7 @@ namespace Stubs
         /// <summary>CommandText in SQLite's words; ? parameters become @p0, @p1, … in order.</summary>
         private string Translate()
         {
-            List<DbParameter> lstParams = m_Params.List;
+            List<DbParameter> lstParams = m_Params.Cast<DbParameter>().ToList();
             m_Values = new Dictionary<string, object>();
             StringBuilder sb = new StringBuilder();
             int iParam = 0;
@@ -176,31 +178,5 @@ namespace Stubs
             }
             return sSql.Substring(0, m.Index) + sFunction + TranslateFunctions(sSql.Substring(i + 1));
         }
-    }
-
-    /// <summary>The command's parameters in order; as with ODBC, two may have one name.</summary>
-    public class SqlServerParameters : DbParameterCollection
-    {
-        internal readonly List<DbParameter> List = new List<DbParameter>();
-
-        public override int Count { get { return List.Count; } }
-        public override object SyncRoot { get { return List; } }
-        public override int Add(object value) { List.Add((DbParameter)value); return List.Count - 1; }
-        public override void AddRange(System.Array values) { foreach (object value in values) Add(value); }
-        public override void Clear() { List.Clear(); }
-        public override bool Contains(object value) { return List.Contains((DbParameter)value); }
-        public override bool Contains(string value) { return IndexOf(value) >= 0; }
-        public override void CopyTo(System.Array array, int index) { ((System.Collections.ICollection)List).CopyTo(array, index); }
-        public override System.Collections.IEnumerator GetEnumerator() { return List.GetEnumerator(); }
-        protected override DbParameter GetParameter(int index) { return List[index]; }
-        protected override DbParameter GetParameter(string parameterName) { return List[IndexOf(parameterName)]; }
-        public override int IndexOf(object value) { return List.IndexOf((DbParameter)value); }
-        public override int IndexOf(string parameterName) { return List.FindIndex(p => p.ParameterName == parameterName); }
-        public override void Insert(int index, object value) { List.Insert(index, (DbParameter)value); }
-        public override void Remove(object value) { List.Remove((DbParameter)value); }
-        public override void RemoveAt(int index) { List.RemoveAt(index); }
-        public override void RemoveAt(string parameterName) { RemoveAt(IndexOf(parameterName)); }
-        protected override void SetParameter(int index, DbParameter value) { List[index] = value; }
-        protected override void SetParameter(string parameterName, DbParameter value) { List[IndexOf(parameterName)] = value; }
     }
 }
