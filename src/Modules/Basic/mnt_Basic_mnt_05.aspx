@@ -5,17 +5,11 @@
     <meta charset="utf-8" />
     <title>{l10n_Basic_mnt_05.title}</title>
     <style>
-        body { font-family: sans-serif; font-size: 14px; margin: 16px; }
-        fieldset { margin-bottom: 12px; }
         label { display: inline-block; width: 150px; }
-        .field { display: inline-block; margin: 3px 12px 3px 0; }
-        .GridView { border-collapse: collapse; width: 100%; }
-        .GridView th, .GridView td { border: 1px solid #bbb; padding: 3px 6px; text-align: left; }
-        .GridView th { background: #e8eef5; }
+        .field { display: inline-block; width: 380px; }
+        .GridView td, .GridView th { border: 1px solid #bbb; padding: 3px; }
         .hide { display: none; }
-        #divMsg { white-space: pre-line; font-weight: bold; margin: 8px 0; }
         .Error { color: #b00; }
-        .Success { color: #070; }
     </style>
 </head>
 <body>
