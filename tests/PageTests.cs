@@ -40,6 +40,7 @@ public class PageTests
         Assert.Contains("menu=\"[{\"CP_SURGERYGROUP\":\"Preoperative\",\"CP_TABLENAME\":\"Preoperative_Examine\"},{\"CP_SURGERYGROUP\":\"Operative\"", html);
         Assert.Contains("\"CP_TABLENAME\":\"Operation\",\"CP_COLUMNNAME\":\"Blood_Loss\",\"CP_TYPE\":2", html);
         Assert.Contains("menu=\"[]\"", HttpUtility.HtmlDecode(Get(client, "")));
+        Assert.Contains("<script src=\"../../Scripts/Proj.js\">", html);
         Assert.Contains("function l10n", client.GetStringAsync("Scripts/Proj.js").Result);
     }
 
