@@ -29,13 +29,13 @@ public sealed class SiteFixture : IDisposable
         m_Run.OutputDataReceived += (s, e) => { };
         m_Run.BeginOutputReadLine();
         using HttpClient client = new HttpClient();
-        for (DateTime end = DateTime.Now.AddMinutes(3); ; Thread.Sleep(500))
+        for (DateTime end = DateTime.Now.AddMinutes(3); DateTime.Now < end; Thread.Sleep(500))
         {
             try
             {
                 if (client.GetAsync(BaseUrl + "Scripts/Proj.js").Result.StatusCode == HttpStatusCode.OK) break;
             }
-            catch (AggregateException) when (DateTime.Now < end && !m_Run.HasExited)
+            catch (AggregateException) when (!m_Run.HasExited)
             {
             }
         }
