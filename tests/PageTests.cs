@@ -121,7 +121,7 @@ public class PageTests
         // on update a ref field keeps only a code of its BSC_WORD type, unless CP_OTHER is Y
         Post(client, fields);
         string detail = Get(client, "?action=qryDetail&value=H001@T003@1");
-        Assert.Contains("\"Preoperative_Examine_Weight\":\"70\",\"Operation_Anesthesia\":null,\"Operation_Blood_Loss\":300,\"Postoperative_Complication\":\"Fever\"", detail);
+        Assert.Contains("\"Preoperative_Examine_Weight\":\"70\",\"Operation_Anesthesia\":null,\"Operation_Blood_Loss\":300,\"Postoperative_Examine_Wound\":null,\"Postoperative_Complication\":\"Fever\"", detail);
         fields[9] = "GA";
         Post(client, fields);
         Assert.Equal("GA|1", m_Site.Sql("select Anesthesia, count(*) from SGY_Operation where Trans_ID='T003'"));

@@ -43,7 +43,8 @@ create table BSC_COMPARISON (CP_COMPARISONID int primary key, CP_SURGERYID varch
 insert into BSC_COMPARISON values (1, 'S01', 'Preoperative', 'SGY_Preoperative_Examine', 'Weight', 2, 0, '', 'N', 'varchar(10)');
 insert into BSC_COMPARISON values (2, 'S01', 'Operative', 'SGY_Operation', 'Anesthesia', 0, 1, 'AN', 'N', 'varchar(10)');
 insert into BSC_COMPARISON values (3, 'S01', 'Operative', 'SGY_Operation', 'Blood_Loss', 2, 0, '', 'N', 'int');
-insert into BSC_COMPARISON values (4, 'S01', 'Postoperative', 'SGY_Postoperative', 'Complication', 0, 1, 'CX', 'Y', 'varchar(50)');
+insert into BSC_COMPARISON values (4, 'S01', 'Postoperative', 'SGY_Postoperative_Examine', 'Wound', 2, 0, '', 'N', 'varchar(10)');
+insert into BSC_COMPARISON values (5, 'S01', 'Postoperative', 'SGY_Postoperative', 'Complication', 0, 1, 'CX', 'Y', 'varchar(50)');
 
 create table BSC_VERIFY (VR_HOSPITALID varchar(10), VR_TRANSID varchar(12), VR_OPERATIVENO int, VR_TABLENAME varchar(50),
     VR_ISVERIFIED char(1), VR_UPDDATE datetime, VR_UPDUSER varchar(20));
@@ -51,6 +52,8 @@ create table BSC_VERIFY (VR_HOSPITALID varchar(10), VR_TRANSID varchar(12), VR_O
 create table SGY_Preoperative_Examine (Hospital_ID varchar(10), Trans_ID varchar(12), Weight varchar(10),
     Entry_ID varchar(20), Entry_Date datetime, Verify_ID varchar(20), Verify_Date datetime);
 create table SGY_Operation (Hospital_ID varchar(10), Trans_ID varchar(12), Operative_No int, Anesthesia varchar(10), Blood_Loss int not null,
+    Entry_ID varchar(20), Entry_Date datetime, Verify_ID varchar(20), Verify_Date datetime);
+create table SGY_Postoperative_Examine (Hospital_ID varchar(10), Trans_ID varchar(12), Wound varchar(10),
     Entry_ID varchar(20), Entry_Date datetime, Verify_ID varchar(20), Verify_Date datetime);
 create table SGY_Postoperative (Hospital_ID varchar(10), Trans_ID varchar(12), Complication varchar(50),
     Entry_ID varchar(20), Entry_Date datetime, Verify_ID varchar(20), Verify_Date datetime);

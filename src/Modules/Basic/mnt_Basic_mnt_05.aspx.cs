@@ -688,7 +688,7 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
             string sTableName = "";
             foreach (DataRow dr in dt.Rows)
             {
-                if (!sLeftJoin.Contains(" left join " + dr["CP_TABLENAME"]))
+                if (!sLeftJoin.Contains(" left join " + dr["CP_TABLENAME"] + " on "))
                 {
                     sLeftJoin += "\r\n left join " + dr["CP_TABLENAME"] + " on " + dr["CP_TABLENAME"] + ".TRANS_ID=R.Trans_ID";
                 }
