@@ -68,7 +68,7 @@ public class PageTests
         Assert.Equal("{l10n_Common.noDataFound}", Get(client, "?action=loadJSon&size=2&index=5"));
 
         HttpClient other = m_Site.SignIn("u2", "H002", "admin");
-        Assert.Equal("0", Get(other, "?action=countJSon"));
+        Assert.Equal("2", Get(other, "?action=countJSon"));
     }
 
     [Fact]
@@ -78,6 +78,7 @@ public class PageTests
         Assert.StartsWith("[{\"KEY\":\"H001@T001@1\",\"Trans_ID\":\"T001\"", admin[0]);
         Assert.Contains("\"PATIENT_NAME\":\"Wang Da\"", admin[0]);
         Assert.Contains("\"Operation_Blood_Loss\":null", admin[0]);
+        Assert.DoesNotContain("H002@", admin[0]);
         Assert.Contains("<input type='hidden' id='hidOperation' value='H001@T001@1@Operation' />", admin[1]);
         Assert.Contains("class='btnVerify '", admin[1]);
         Assert.Contains("class='btnUnverify hide'", admin[1]);
@@ -90,6 +91,11 @@ public class PageTests
         Assert.Contains("Preoperative Examine", nurse);
 
         Assert.StartsWith("{l10n_Common.noDataFound}|||", Get(m_Site.SignIn("u1", "H001", "admin"), "?action=qryDetail&value=H001@T404@1"));
+
+        // an operation shows only its own rows of operative-level forms
+        string second = Get(m_Site.SignIn("u4", "H002", "admin"), "?action=qryDetail&value=H002@T001@2");
+        Assert.Contains("\"Operation_Blood_Loss\":150", second);
+        Assert.DoesNotContain("\"Operation_Blood_Loss\":500", second);
     }
 
     [Fact]

@@ -20,6 +20,7 @@ insert into BSC_AUTHORITY values ('nurse', 'E,N');
 create table Doctor (Doctor_ID varchar(10) primary key, Hospital_ID varchar(10), Doctor_Name nvarchar(50));
 insert into Doctor values ('D01', 'H001', 'Dr. Chen');
 insert into Doctor values ('D02', 'H001', 'Dr. Lin');
+insert into Doctor values ('D03', 'H002', 'Dr. Wu');
 
 create table Patient (HOSPITAL_ID varchar(10), PATIENT_ID varchar(10), PATIENT_NAME nvarchar(50), Medical_Record_Number varchar(20),
     TEL varchar(20), TEL1 varchar(20), TEL2 varchar(20), ADDR nvarchar(100), GENDER varchar(10), BIRTH_DATE date, RACE_OTHER varchar(10),
@@ -27,6 +28,7 @@ create table Patient (HOSPITAL_ID varchar(10), PATIENT_ID varchar(10), PATIENT_N
 insert into Patient values ('H001', 'P001', 'Wang Da', 'MR001', '02-1111', '', '', '1 Main St', 'M', '1960-05-01', '1');
 insert into Patient values ('H001', 'P002', 'Li Mei', 'MR002', '02-2222', '', '', '2 Main St', 'F', '1972-11-20', '1');
 insert into Patient values ('H001', 'P003', 'Chang Yu', 'MR003', '02-3333', '', '', '3 Main St', 'M', '1985-03-15', '2');
+insert into Patient values ('H002', 'P001', 'Huang Ming', 'MR101', '03-1111', '', '', '9 North Rd', 'M', '1958-07-09', '1');
 
 create table BSC_SURGERY (SGY_HOSPITALID varchar(10), SGY_SURGERYID varchar(10), SGY_SURGERYNAME nvarchar(50), primary key (SGY_HOSPITALID, SGY_SURGERYID));
 insert into BSC_SURGERY values ('H001', 'S01', 'Coronary Artery Bypass');
@@ -36,6 +38,9 @@ create table Seek_Medical_Advice_Record (Hospital_ID varchar(10), Trans_ID varch
 insert into Seek_Medical_Advice_Record values ('H001', 'T001', 'P001', 'D01', 1, 'S01', '2026-01-05', '2026-01-20');
 insert into Seek_Medical_Advice_Record values ('H001', 'T002', 'P002', 'D02', 1, 'S01', '2026-02-10', '2026-02-25');
 insert into Seek_Medical_Advice_Record values ('H001', 'T003', 'P003', 'D01', 1, 'S01', '2026-03-01', '2026-03-12');
+-- another hospital's T001, with two operations
+insert into Seek_Medical_Advice_Record values ('H002', 'T001', 'P001', 'D03', 1, 'S01', '2026-01-05', '2026-01-30');
+insert into Seek_Medical_Advice_Record values ('H002', 'T001', 'P001', 'D03', 2, 'S01', '2026-01-05', '2026-01-30');
 
 -- form fields: CP_TYPE 0 list, 2 text
 create table BSC_COMPARISON (CP_COMPARISONID int primary key, CP_SURGERYID varchar(10), CP_SURGERYGROUP varchar(20), CP_TABLENAME varchar(50),
@@ -53,6 +58,8 @@ create table SGY_Preoperative_Examine (Hospital_ID varchar(10), Trans_ID varchar
     Entry_ID varchar(20), Entry_Date datetime, Verify_ID varchar(20), Verify_Date datetime);
 create table SGY_Operation (Hospital_ID varchar(10), Trans_ID varchar(12), Operative_No int, Anesthesia varchar(10), Blood_Loss int not null,
     Entry_ID varchar(20), Entry_Date datetime, Verify_ID varchar(20), Verify_Date datetime);
+insert into SGY_Operation values ('H002', 'T001', 1, 'GA', 500, 'u2', '2026-01-06', null, null);
+insert into SGY_Operation values ('H002', 'T001', 2, 'LA', 150, 'u2', '2026-01-12', null, null);
 create table SGY_Postoperative_Examine (Hospital_ID varchar(10), Trans_ID varchar(12), Wound varchar(10),
     Entry_ID varchar(20), Entry_Date datetime, Verify_ID varchar(20), Verify_Date datetime);
 create table SGY_Postoperative (Hospital_ID varchar(10), Trans_ID varchar(12), Complication varchar(50),

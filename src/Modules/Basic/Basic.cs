@@ -55,10 +55,10 @@ public class Basic
         return dt;
     }
 
-    /// <summary>術式的表單欄位：CP_TABLENAME (含 SGY_), CP_COLUMNNAME</summary>
+    /// <summary>術式的表單欄位：CP_TABLENAME (含 SGY_), CP_COLUMNNAME, CP_SURGERYGROUP</summary>
     public DataTable GetSurgeryColumns(string sSurgeryID)
     {
-        return Query("select CP_TABLENAME, CP_COLUMNNAME from BSC_COMPARISON where CP_SURGERYID=? order by CP_COMPARISONID", new DBParam("@CP_SURGERYID", sSurgeryID));
+        return Query("select CP_TABLENAME, CP_COLUMNNAME, CP_SURGERYGROUP from BSC_COMPARISON where CP_SURGERYID=? order by CP_COMPARISONID", new DBParam("@CP_SURGERYID", sSurgeryID));
     }
 
     /// <summary>已驗證的表單 (不含 SGY_)，以逗號分隔</summary>

@@ -690,7 +690,9 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
             {
                 if (!sLeftJoin.Contains(" left join " + dr["CP_TABLENAME"] + " on "))
                 {
-                    sLeftJoin += "\r\n left join " + dr["CP_TABLENAME"] + " on " + dr["CP_TABLENAME"] + ".TRANS_ID=R.Trans_ID";
+                    //operative-level forms as doSave has them
+                    bool isOp = dr["CP_SURGERYGROUP"].ToString().ToLower() != "preoperative" && Array.IndexOf(new string[] { "SGY_Postoperative", "SGY_Mortality", "SGY_Discharge", "SGY_Readmission", "SGY_Postoperative_Examine" }, dr["CP_TABLENAME"].ToString()) < 0;
+                    sLeftJoin += "\r\n left join " + dr["CP_TABLENAME"] + " on " + dr["CP_TABLENAME"] + ".TRANS_ID=R.Trans_ID and " + dr["CP_TABLENAME"] + ".Hospital_ID=R.Hospital_ID" + (isOp ? " and " + dr["CP_TABLENAME"] + ".Operative_No=R.SM_OPERATIVENO" : "");
                 }
                 sTableName = dr["CP_TABLENAME"].ToString().Substring("SGY_".Length);
                 columns.Add(dr["CP_TABLENAME"] + "." + dr["CP_COLUMNNAME"] + " as [" + sTableName + "_" + dr["CP_COLUMNNAME"] + "]");
@@ -721,9 +723,9 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
             , SM_OPERATIVENO as Preoperative_Examine_Examine_No --預設與Operative_No相同
             , SM_OPERATIVENO as Postoperative_Examine_Examine_No --預設與Operative_No相同
             {0}
-            from Seek_Medical_Advice_Record R left join Patient P on ({2}='' or R.Hospital_ID={2}) and P.HOSPITAL_ID=R.Hospital_ID and P.PATIENT_ID=R.Patient_ID
+            from Seek_Medical_Advice_Record R left join Patient P on P.HOSPITAL_ID=R.Hospital_ID and P.PATIENT_ID=R.Patient_ID
             {1}
-            where R.Trans_ID={3}
+            where ({2}='' or R.Hospital_ID={2}) and R.Trans_ID={3}
             and (R.SM_OPERATIVENO={4})
             order by R.Patient_ID",
             columns.Count > 0 ? "\r\n," + string.Join("\r\n, ", columns.ToArray()) : "",
