@@ -92,8 +92,10 @@ public class PageTests
 
         Assert.StartsWith("{l10n_Common.noDataFound}|||", Get(m_Site.SignIn("u1", "H001", "admin"), "?action=qryDetail&value=H001@T404@1"));
 
-        // an operation shows only its own rows of operative-level forms
-        string second = Get(m_Site.SignIn("u4", "H002", "admin"), "?action=qryDetail&value=H002@T001@2");
+        // another hospital's user sees only its own records; an operation only its own operative-level form rows
+        HttpClient other = m_Site.SignIn("u4", "H002", "admin");
+        Assert.StartsWith("{l10n_Common.noDataFound}|||", Get(other, "?action=qryDetail&value=H001@T002@1"));
+        string second = Get(other, "?action=qryDetail&value=H002@T001@2");
         Assert.Contains("\"Operation_Blood_Loss\":150", second);
         Assert.DoesNotContain("\"Operation_Blood_Loss\":500", second);
     }
@@ -138,6 +140,11 @@ public class PageTests
         Post(client, fields);
         Assert.Equal("Fever", m_Site.Sql("select Complication from SGY_Postoperative where Trans_ID='T003'"));
         Assert.Equal("71", m_Site.Sql("select Weight from SGY_Preoperative_Examine where Trans_ID='T003'"));
+
+        // a user of another hospital saves under its own hospital, whatever the key names
+        fields[7] = "72";
+        Post(m_Site.SignIn("u4", "H002", "admin"), fields);
+        Assert.Equal("71", m_Site.Sql("select Weight from SGY_Preoperative_Examine where Hospital_ID='H001' and Trans_ID='T003'"));
     }
 
     [Fact]

@@ -307,7 +307,7 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
         if (sValue.Split('@').Length == 3)
         {
             StringBuilder sbSql = new StringBuilder();
-            sbSql.Append(GetSurgerySql(sValue.Split('@')[0], sValue.Split('@')[1], sValue.Split('@')[2]));
+            sbSql.Append(GetSurgerySql(m_HOSPITAL_ID, sValue.Split('@')[1], sValue.Split('@')[2]));
             if (!db.Query(ref dt, sbSql.ToString()))
             {
                 strReturn = "{l10n_Common.noDataFound}";
@@ -317,7 +317,7 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
             {
                 //form authorize: check if tableName in authorize list.         
                 dt.Columns.Add("CP_VERIFY");
-                dt.Rows[0]["CP_VERIFY"] = m_Basic.GetVerifyTables(sValue.Split('@')[0], m_Value.Split('@')[1], m_Value.Split('@')[2]);
+                dt.Rows[0]["CP_VERIFY"] = m_Basic.GetVerifyTables(m_HOSPITAL_ID, m_Value.Split('@')[1], m_Value.Split('@')[2]);
 
                 strReturn = dt.ConvDtToJSon();
             }
@@ -339,7 +339,7 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
             #region 資料表欄位
             //取得不能編輯的table，即不儲存
             string sEdit = GetQueryString("hidKEY", "@@");
-            string unEdit = m_Basic.GetVerifyTables(sEdit.Split('@')[0], sEdit.Split('@')[1], sEdit.Split('@')[2]);
+            string unEdit = m_Basic.GetVerifyTables(m_HOSPITAL_ID, sEdit.Split('@')[1], sEdit.Split('@')[2]);
             //建立table T/insert set欄位
             List<string> column = new List<string>();
             List<string> columnDef = new List<string>();
@@ -448,7 +448,7 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
             #endregion
 
             #region 基本欄位
-            dbParams.Add(new DBParam("@Hospital_ID", sEdit.Split('@')[0]));
+            dbParams.Add(new DBParam("@Hospital_ID", m_HOSPITAL_ID));
             dbParams.Add(new DBParam("@Trans_ID", sEdit.Split('@')[1]));
             dbParams.Add(new DBParam("@Operative_No", sEdit.Split('@')[2]));
 
@@ -617,10 +617,10 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
 
         if (sValue.Split('@').Length == 3)
         {
-            string strSurgeryID = m_Basic.GetSurgeryID(sValue.Split('@')[0], sValue.Split('@')[1], sValue.Split('@')[2]);
+            string strSurgeryID = m_Basic.GetSurgeryID(m_HOSPITAL_ID, sValue.Split('@')[1], sValue.Split('@')[2]);
             DataTable DtDisplay = new DataTable();
             dtCID = m_Basic.GetSurgeryColumns(strSurgeryID, ref DtDisplay);
-            string[] tableNames = m_Basic.GetVerifyTables(sValue.Split('@')[0], sValue.Split('@')[1], sValue.Split('@')[2]).Split(',');
+            string[] tableNames = m_Basic.GetVerifyTables(m_HOSPITAL_ID, sValue.Split('@')[1], sValue.Split('@')[2]).Split(',');
             #region 檢查是否已驗證
             DtDisplay.Columns.Add("CP_ISVERIFIED");
             foreach (DataRow dr in DtDisplay.Rows)
