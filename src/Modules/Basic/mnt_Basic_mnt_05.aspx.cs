@@ -45,7 +45,7 @@ public class Modules_Basic_mnt_Basic_mnt_05 : ProjBasePage, System.Web.SessionSt
     protected HtmlGenericControl divSurgeryMap;
     protected HtmlGenericControl dialogSurgeryForm;
     protected HtmlGenericControl Basic_mnt_05;
-    #region OO
+    #region Member
     private string m_Action;
     private string m_Size;
     private string m_Index;
